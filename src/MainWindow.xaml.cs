@@ -95,7 +95,7 @@ public partial class MainWindow : Window
                 connectionObservationGeneration++;
                 var contentType=e.Response.Headers.Contains("Content-Type")?e.Response.Headers.GetHeader("Content-Type"):"";
                 var observation=FenvedorConnectionStatus.FromResponse(e.Response.StatusCode,contentType);
-                if(observation==FenvedorConnectionObservation.Active)
+                if(observation==FenvedorConnectionObservation.Connected)
                 {
                     fenvedorAuthenticated=true;
                     diagnostics["FENVEDOR_user_connected"]=true;
