@@ -50,10 +50,10 @@ internal static class WhooingOAuthNavigation
             var names = new[] { "response_type", "client_id", "redirect_uri", "scope", "state", "code_challenge", "code_challenge_method" };
             // Exactly these seven names are allowed, with no extras.
             return query.Count == names.Length && names.All(query.ContainsKey) && query["response_type"] == "code" &&
-                Regex.IsMatch(query["client_id"], @"^[1-9]\d{0,11}$") && query["redirect_uri"] == Callback &&
+                Regex.IsMatch(query["client_id"], @"^[1-9]\d{0,11}\z") && query["redirect_uri"] == Callback &&
                 (query["scope"] == "read" || query["scope"] == "read,write") &&
-                Regex.IsMatch(query["state"], "^[A-Za-z0-9_-]{32,160}$") &&
-                Regex.IsMatch(query["code_challenge"], "^[A-Za-z0-9_-]{43}$") && query["code_challenge_method"] == "S256";
+                Regex.IsMatch(query["state"], @"^[A-Za-z0-9_-]{32,160}\z") &&
+                Regex.IsMatch(query["code_challenge"], @"^[A-Za-z0-9_-]{43}\z") && query["code_challenge_method"] == "S256";
         }
         catch (UriFormatException)
         {

@@ -38,6 +38,9 @@ public class WhooingOAuthNavigationTests
     [InlineData("state=" + State, "state=abc")]
     [InlineData("code_challenge=" + Challenge, "code_challenge=short")]
     [InlineData("code_challenge_method=S256", "code_challenge_method=plain")]
+    [InlineData("client_id=123", "client_id=123%0A")]
+    [InlineData("state=" + State, "state=" + State + "%0A")]
+    [InlineData("code_challenge=" + Challenge, "code_challenge=" + Challenge + "%0A")]
     public void RefusesAuthorizationBreakingARule(string from, string to)
     {
         var changed = Valid.Replace(from, to);
