@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     private Window? authorizationWindow;
     private DateTimeOffset authorizationOpenedAt;
     private readonly List<Window> popups=new();
-    private bool helperHidden;private double helperWidth=1;private bool fullScreen;private bool fenvedorAuthenticated;private bool helperTrustedDocument;private bool whooingAuthorizationPending;private long connectionObservationGeneration;
+    private bool helperHidden;private double helperWeight=1;private bool fullScreen;private bool fenvedorAuthenticated;private bool helperTrustedDocument;private bool whooingAuthorizationPending;private long connectionObservationGeneration;
     private WindowState previousState;private WindowStyle previousStyle;
     private record WindowSettings(double Width,double Height,double HelperWeight,bool Maximized);
     public MainWindow(){
@@ -44,8 +44,8 @@ public partial class MainWindow : Window
                     Width=Math.Clamp(saved.Width,900,Math.Max(900,SystemParameters.VirtualScreenWidth));
                     Height=Math.Clamp(saved.Height,620,Math.Max(620,SystemParameters.VirtualScreenHeight));
                     // Saved weights outside 0.4–3 are pulled back into that range.
-                    helperWidth=Math.Clamp(saved.HelperWeight,.4,3);
-                    Panes.ColumnDefinitions[2].Width=new GridLength(helperWidth,GridUnitType.Star);
+                    helperWeight=Math.Clamp(saved.HelperWeight,.4,3);
+                    Panes.ColumnDefinitions[2].Width=new GridLength(helperWeight,GridUnitType.Star);
                     if(saved.Maximized) WindowState=WindowState.Maximized;
                 }
             }
@@ -399,10 +399,10 @@ public partial class MainWindow : Window
         helperHidden=!helperHidden;
         // The weight is the helper-to-main width ratio times 1.15. For example, 600 and 700 give
         // about 0.99. Math.Max keeps the divisor at 1 or more.
-        if(helperHidden)helperWidth=Panes.ColumnDefinitions[2].ActualWidth/Math.Max(1,Panes.ColumnDefinitions[0].ActualWidth)*1.15;
+        if(helperHidden)helperWeight=Panes.ColumnDefinitions[2].ActualWidth/Math.Max(1,Panes.ColumnDefinitions[0].ActualWidth)*1.15;
         Helper.Visibility=Divider.Visibility=helperHidden?Visibility.Collapsed:Visibility.Visible;
         Panes.ColumnDefinitions[2].MinWidth=helperHidden?0:360;
-        Panes.ColumnDefinitions[2].Width=helperHidden?new GridLength(0):new GridLength(helperWidth,GridUnitType.Star);
+        Panes.ColumnDefinitions[2].Width=helperHidden?new GridLength(0):new GridLength(helperWeight,GridUnitType.Star);
         Panes.ColumnDefinitions[1].Width=new GridLength(helperHidden?0:6);
         ToggleButton.Content=helperHidden?"보조 패널 보이기":"보조 패널 숨기기";
     }
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
             var bounds=RestoreBounds;
             // While hidden, the helper column's ActualWidth is 0, so the weight remembered at hide
             // time is saved instead.
-            var weight=helperHidden?helperWidth:Panes.ColumnDefinitions[2].ActualWidth/Math.Max(1,Panes.ColumnDefinitions[0].ActualWidth)*1.15;
+            var weight=helperHidden?helperWeight:Panes.ColumnDefinitions[2].ActualWidth/Math.Max(1,Panes.ColumnDefinitions[0].ActualWidth)*1.15;
             File.WriteAllText(Path.Combine(DataRoot,"window.json"),JsonSerializer.Serialize(new WindowSettings(bounds.Width,bounds.Height,Math.Clamp(weight,.4,3),WindowState==WindowState.Maximized)));
         }catch{}
         // The list is copied because each popup's Closed handler removes it from popups.
